@@ -399,7 +399,7 @@ namespace CodeRoam
                 return;
             }
 
-            if (outcome == MergeOutcome.KeptLocal)
+            if (outcome == MergeOutcome.LocalContainsRemote)
             {
                 UploadChunks(sid, name, li, ll, lsha, lcs, e, FirstDiff(lcs, e.cs));
                 return;
