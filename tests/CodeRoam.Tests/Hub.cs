@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using CodeRoam;
 using GitHubStub;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +29,10 @@ namespace CodeRoam.Tests
             Server = new GitHubServer(Login, 3600);
             Server.Start(FreePort());
             Environment.SetEnvironmentVariable("CODEROAM_GITHUB", Server.BaseUrl);
+            // Mono keeps HKCU under $HOME/.mono/registry, reading HOME once per process: point its
+            // store at a temp folder so that start-at-sign-in leaves the real home alone.
+            FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
+            if (store != null) store.SetValue(null, Path.Combine(NewPc().DataDir, "registry"));
         }
 
         public static int FreePort()
@@ -95,8 +101,9 @@ namespace CodeRoam.Tests
             Exception fail = null;
             var t = new Thread(() => { try { a(); } catch (Exception e) { fail = e; } });
             t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
             t.Start();
-            t.Join();
+            if (!t.Join(180000)) throw new TimeoutException("The UI didn't finish (a dialog left open?).");
             if (fail != null) throw new Exception("UI thread failed: " + fail.Message, fail);
         }
     }

@@ -53,10 +53,6 @@ namespace CodeRoam.Tests
         [Fact]
         public void StartupSetsThenRemovesTheRunValue()
         {
-            // Mono keeps HKCU under $HOME/.mono/registry, reading HOME once per process (MONO_REGISTRY_PATH
-            // moves HKLM only): point its store at a temp folder to leave the real home alone.
-            FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
-            if (store != null) store.SetValue(null, Path.Combine(Hub.NewPc().DataDir, "registry"));
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
             Startup.Set(true);
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run))
