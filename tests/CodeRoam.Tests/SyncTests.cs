@@ -19,7 +19,6 @@ namespace CodeRoam.Tests
             public AppPaths P = Hub.NewPc();
             public GitHubStore Store;
             public List<PathMapping> Maps = new List<PathMapping>();
-            public long MaxMerge = 400L << 20;
             public byte[] Key;
             public string Repo;
 
@@ -28,7 +27,7 @@ namespace CodeRoam.Tests
             public SyncResult Sync()
             {
                 return new SyncEngine(P, Store, Key, new Logger(P.LogFile))
-                { ChunkSize = 64, QuietSeconds = 0, MaxMergeBytes = MaxMerge, MapCwd = s => PathMap.Apply(Maps, s) }.Run();
+                { ChunkSize = 64, QuietSeconds = 0, MapCwd = s => PathMap.Apply(Maps, s) }.Run();
             }
 
             public string Chat(string sid, params string[] lines) { return Hub.Chat(P, Cwd, sid, lines); }
@@ -92,9 +91,8 @@ namespace CodeRoam.Tests
             string a = pc[0].Chat(Sid, Line(1), Line(2));
             pc[0].Sync(); pc[1].Sync();
             string b = pc[1].File(Sid);
-            pc[0].MaxMerge = pc[1].MaxMerge = 1;
 
-            File.WriteAllText(a, Line(3) + "\n");
+            File.WriteAllText(a, Line(3) + "\n");    // no line in common with the vault's copy
             File.SetLastWriteTimeUtc(a, DateTime.UtcNow.AddMinutes(-1));
             File.WriteAllText(b, Line(4) + "\n");    // newer: kept over the vault's copy, which is backed up
             Assert.Equal(1, pc[1].Sync().Conflicts);
