@@ -19,6 +19,12 @@ namespace GitHubStub
 
         public static int Open(string url)
         {
+            try { return Walk(url); }
+            catch (Exception e) { Console.WriteLine("browser: " + e.GetBaseException().Message); return 1; }
+        }
+
+        static int Walk(string url)
+        {
             var web = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             HttpMethod method = HttpMethod.Get;
             HttpContent form = null;
