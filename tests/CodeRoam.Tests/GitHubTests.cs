@@ -19,7 +19,7 @@ namespace CodeRoam.Tests
             // A piece larger than one buffer of the streamed upload, and not a multiple of 3 bytes.
             var bytes = new byte[300001];
             new Random(1).NextBytes(bytes);
-            string file = Path.Combine(p.TmpDir, "piece");
+            string file = Path.Combine(p.DataDir, "piece");
             File.WriteAllBytes(file, bytes);
             one.Commit(head, new Dictionary<string, string> { { "data/a.bin", file } }, new List<string>(), "one");
             one.ReadBlobToFile(one.GetHead().Files["data/a.bin"], file + ".back");
