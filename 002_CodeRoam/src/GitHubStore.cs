@@ -105,7 +105,8 @@ namespace CodeRoam
 
             protected override async Task SerializeToStreamAsync(Stream s, TransportContext ctx)
             {
-                await s.WriteAsync(Head, 0, Head.Length);
+                // Its callers block on the request: never come back on their thread.
+                await s.WriteAsync(Head, 0, Head.Length).ConfigureAwait(false);
                 using (var f = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     // Whole 3-byte groups at a time, so the pieces of base64 join up without padding between them.
@@ -116,11 +117,11 @@ namespace CodeRoam
                         n += got;
                         if (n < buf.Length && got > 0) continue;
                         byte[] b = Encoding.ASCII.GetBytes(Convert.ToBase64String(buf, 0, n));
-                        await s.WriteAsync(b, 0, b.Length);
+                        await s.WriteAsync(b, 0, b.Length).ConfigureAwait(false);
                         n = 0;
                     }
                 }
-                await s.WriteAsync(Tail, 0, Tail.Length);
+                await s.WriteAsync(Tail, 0, Tail.Length).ConfigureAwait(false);
             }
 
             protected override bool TryComputeLength(out long length)
