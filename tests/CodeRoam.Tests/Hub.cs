@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -33,6 +34,9 @@ namespace CodeRoam.Tests
             // store at a temp folder so that start-at-sign-in leaves the real home alone.
             FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
             if (store != null) store.SetValue(null, Path.Combine(NewPc().DataDir, "registry"));
+            var t = new Thread(() => { foreach (Action a in ui.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
         }
 
         public static int FreePort()
@@ -95,15 +99,17 @@ namespace CodeRoam.Tests
             return path;
         }
 
-        /// <summary>Runs UI code on an STA thread of its own, as the program's forms expect.</summary>
+        // Mono's WindowsFormsSynchronizationContext posts to the first thread that used WinForms,
+        // so all UI code runs on one STA thread, as in the program.
+        static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+
+        /// <summary>Runs UI code on the tests' one UI thread.</summary>
         public static void OnUi(Action a)
         {
             Exception fail = null;
-            var t = new Thread(() => { try { a(); } catch (Exception e) { fail = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.IsBackground = true;
-            t.Start();
-            if (!t.Join(180000)) throw new TimeoutException("The UI didn't finish (a dialog left open?).");
+            var done = new ManualResetEventSlim();
+            ui.Add(() => { try { a(); } catch (Exception e) { fail = e; } finally { done.Set(); } });
+            if (!done.Wait(180000)) throw new TimeoutException("The UI didn't finish (a dialog left open?).");
             if (fail != null) throw new Exception("UI thread failed: " + fail.Message, fail);
         }
     }

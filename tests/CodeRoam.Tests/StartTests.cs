@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -74,7 +75,11 @@ namespace CodeRoam.Tests
             Hub.OnUi(() =>
             {
                 using (Tray tray = new Tray(p, new Logger(p.LogFile)))
-                    Pump(() => tray.SyncNow().IsCompleted && tray.State == SyncState.Idle);
+                {
+                    Task<SyncResult> round = tray.SyncNow();   // the round the tray started
+                    Pump(() => round.IsCompleted && tray.State == SyncState.Idle);
+                    Assert.Equal(1, round.Result.Up);
+                }
             });
             Assert.Equal("chat-1", SyncEngine.PeekIndex(store, key, p.TmpDir).files.Values.Single().sid);
         }
