@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -34,6 +35,11 @@ namespace CodeRoam.Tests
             // store at a temp folder so that start-at-sign-in leaves the real home alone.
             FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
             if (store != null) store.SetValue(null, Path.Combine(NewPc().DataDir, "registry"));
+            // The browser stand-in's entries (stubs/links) first on PATH, as stubs/run puts them.
+            string root = AppDomain.CurrentDomain.BaseDirectory, links = Path.Combine(NewPc().DataDir, "links");
+            while (!File.Exists(Path.Combine(root, "CodeRoam.sln"))) root = Path.GetDirectoryName(root);
+            Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(root, "stubs", "links") + "\" \"" + links + "\"") { UseShellExecute = false }).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", links + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             var t = new Thread(() => { foreach (Action a in ui.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
