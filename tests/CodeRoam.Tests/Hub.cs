@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -33,6 +35,14 @@ namespace CodeRoam.Tests
             // store at a temp folder so that start-at-sign-in leaves the real home alone.
             FieldInfo store = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static);
             if (store != null) store.SetValue(null, Path.Combine(NewPc().DataDir, "registry"));
+            // The browser stand-in's entries (stubs/links) first on PATH, as stubs/run puts them.
+            string root = AppDomain.CurrentDomain.BaseDirectory, links = Path.Combine(NewPc().DataDir, "links");
+            while (!File.Exists(Path.Combine(root, "CodeRoam.sln"))) root = Path.GetDirectoryName(root);
+            Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(root, "stubs", "links") + "\" \"" + links + "\"") { UseShellExecute = false }).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", links + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            var t = new Thread(() => { foreach (Action a in ui.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
         }
 
         public static int FreePort()
@@ -95,15 +105,17 @@ namespace CodeRoam.Tests
             return path;
         }
 
-        /// <summary>Runs UI code on an STA thread of its own, as the program's forms expect.</summary>
+        // Mono's WindowsFormsSynchronizationContext posts to the first thread that used WinForms,
+        // so all UI code runs on one STA thread, as in the program.
+        static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+
+        /// <summary>Runs UI code on the tests' one UI thread.</summary>
         public static void OnUi(Action a)
         {
             Exception fail = null;
-            var t = new Thread(() => { try { a(); } catch (Exception e) { fail = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.IsBackground = true;
-            t.Start();
-            if (!t.Join(180000)) throw new TimeoutException("The UI didn't finish (a dialog left open?).");
+            var done = new ManualResetEventSlim();
+            ui.Add(() => { try { a(); } catch (Exception e) { fail = e; } finally { done.Set(); } });
+            if (!done.Wait(180000)) throw new TimeoutException("The UI didn't finish (a dialog left open?).");
             if (fail != null) throw new Exception("UI thread failed: " + fail.Message, fail);
         }
     }
