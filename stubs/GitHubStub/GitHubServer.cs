@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -48,6 +49,10 @@ namespace GitHubStub
 
         /// <summary>Lifetime of newly issued access tokens (expires_in).</summary>
         public int TokenSeconds;
+        /// <summary>What the app installation page chooses: "All repositories", else "Only select repositories", each one ticked.</summary>
+        public bool AllRepos;
+        /// <summary>stubs/run's folder of browser entries: the app and installation pages made here get theirs there (stubs/links).</summary>
+        public string Links;
         public string BaseUrl { get; private set; }
 
         public void Start(int port)
@@ -87,7 +92,7 @@ namespace GitHubStub
             lock (gate)
             {
                 App a = NewApp("CodeRoam-test-" + apps.Count, null, Enumerable.Range(47655, 10).Select(p => "http://127.0.0.1:" + p + "/callback").ToList());
-                a.Inst = ++ids;
+                Install(a);
                 a.All = allRepos;
                 a.Repos.UnionWith(repoNames);
                 D t = Tokens(a);
@@ -151,10 +156,18 @@ namespace GitHubStub
             {
                 a = apps.FirstOrDefault(x => x.Slug == s[2]);
                 if (a == null) { status = 404; return Page("Not found", "There is no app " + s[2] + "."); }
-                if (a.Inst == 0) a.Inst = ++ids;
-                a.All = false;              // "Only select repositories", every one ticked
+                if (a.Inst == 0) Install(a);
+                a.All = AllRepos;           // else "Only select repositories", every one ticked
                 a.Repos.UnionWith(repos.Keys);
                 return Back(a.Callbacks[0], "code=" + Code(a) + "&installation_id=" + a.Inst + "&setup_action=install", qs["state"]);
+            }
+            if (m == "GET" && s.Length == 4 && s[1] == "settings" && s[2] == "installations")
+            {
+                a = apps.FirstOrDefault(x => x.Inst != 0 && x.Inst.ToString() == s[3]);
+                if (a == null) { status = 404; return Page("Not found", "There is no installation " + s[3] + "."); }
+                a.All = false;              // "Only select repositories", every one ticked, Save
+                a.Repos.UnionWith(repos.Keys);
+                return Page(a.Name, "Saved. The app can see only these repositories: " + string.Join(", ", a.Repos) + ".");
             }
             if (m == "GET" && path == "/login/oauth/authorize")
             {
@@ -221,7 +234,23 @@ namespace GitHubStub
             var a = new App { Name = name, Slug = slug, RedirectUrl = redirect, Callbacks = callbacks,
                 ClientId = "Iv1." + Guid.NewGuid().ToString("N").Substring(0, 16), Secret = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N").Substring(0, 8) };
             apps.Add(a);
+            Link("https://github.com/apps/" + slug + "/installations/new");
             return a;
+        }
+
+        void Install(App a)
+        {
+            a.Inst = ++ids;
+            Link("https://github.com/settings/installations/" + a.Inst);
+        }
+
+        /// <summary>Makes the browser entry of this page in Links, when set, before the page can be opened.</summary>
+        void Link(string url)
+        {
+            if (Links == null) return;
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../links");
+            using (Process p = Process.Start(new ProcessStartInfo("bash", "\"" + script + "\" \"" + Links + "\" \"" + url + "\"") { UseShellExecute = false }))
+                p.WaitForExit();
         }
 
         /// <summary>A one-time OAuth code of this app.</summary>
