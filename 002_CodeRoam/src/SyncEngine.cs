@@ -485,7 +485,7 @@ namespace CodeRoam
         void SetState(string sid, FileInfo fi, long len, string sha, List<string> cs)
         {
             fi.Refresh();
-            state.files[sid] = new LocalState { len = fi.Length, mtime = fi.LastWriteTimeUtc.Ticks, sha = sha, cs = cs };
+            state.files[sid] = new LocalState { len = len, mtime = fi.LastWriteTimeUtc.Ticks, sha = sha, cs = cs };
         }
 
         // ------------------------------------------------------- local scanning

@@ -84,6 +84,31 @@ namespace CodeRoam.Tests
             Assert.Equal(2, Directory.GetFiles(pc[1].P.ConflictsDir, "*", SearchOption.AllDirectories).Length);
         }
 
+        /// <summary>The vault, while Claude Code goes on writing a chat as the engine reads a blob.</summary>
+        sealed class Writing : IRemoteStore
+        {
+            public GitHubStore Inner; public Action<string> OnRead;
+            public string GetHeadSha() { return Inner.GetHeadSha(); }
+            public RemoteHead GetHead() { return Inner.GetHead(); }
+            public void ReadBlobToFile(string sha, string dest) { Inner.ReadBlobToFile(sha, dest); OnRead(sha); }
+            public string Commit(RemoteHead h, IDictionary<string, string> files, IList<string> deletes, string message) { return Inner.Commit(h, files, deletes, message); }
+        }
+
+        [Fact]
+        public void AChatWrittenToAfterItWasHashedGoesUpOnTheNextSync()
+        {
+            Pc[] pc = Two();
+            string a = pc[0].Chat(Sid, Line(1), Line(2));
+            pc[0].Sync();
+            Append(a, Line(3));
+            // Line 4 is written after the engine hashed the chat, while it reads the vault's last piece of it.
+            List<string> chunks = pc[0].Store.GetHead().Files.Where(f => f.Key.StartsWith("data/")).Select(f => f.Value).ToList();
+            var store = new Writing { Inner = pc[0].Store, OnRead = sha => { if (chunks.Remove(sha)) Append(a, Line(4)); } };
+            new SyncEngine(pc[0].P, store, Key, new Logger(pc[0].P.LogFile)) { ChunkSize = 64, QuietSeconds = 0 }.Run();
+            pc[0].Sync(); pc[1].Sync();
+            Assert.EndsWith(Line(3) + "\n" + Line(4) + "\n", File.ReadAllText(pc[1].File(Sid)));
+        }
+
         [Fact]
         public void AnUnmergeableChatKeepsTheNewerCopyAndBacksUpTheOther()
         {
