@@ -65,16 +65,16 @@ namespace CodeRoam
 
             foreach (int p in Ports)
             {
+                HttpListener l = new HttpListener();
                 try
                 {
-                    HttpListener l = new HttpListener();
                     l.Prefixes.Add("http://127.0.0.1:" + p + "/");
                     l.Start();
                     listener = l;
                     port = p;
                     break;
                 }
-                catch (HttpListenerException) { }
+                catch (HttpListenerException) { l.Close(); }
             }
             if (listener == null) throw new InvalidOperationException("CodeRoam couldn't open a local port (47655-47664) for GitHub's redirect. Close other programs using them and try again.");
 
@@ -392,8 +392,8 @@ namespace CodeRoam
             Directory.CreateDirectory(p.DataDir);
             string tmp = p.ConfigFile + ".tmp";
             File.WriteAllText(tmp, Json.Write(c));
-            if (File.Exists(p.ConfigFile)) File.Delete(p.ConfigFile);
-            File.Move(tmp, p.ConfigFile);
+            if (File.Exists(p.ConfigFile)) File.Replace(tmp, p.ConfigFile, null);
+            else File.Move(tmp, p.ConfigFile);
         }
     }
 

@@ -5,8 +5,8 @@ namespace CodeRoam
     /// <summary>Validation for ids and directory names that may originate from the remote store.</summary>
     public static class Names
     {
-        static readonly Regex SidRx = new Regex(@"^[A-Za-z0-9._-]{1,128}$", RegexOptions.Compiled);
-        static readonly Regex DirRx = new Regex(@"^[A-Za-z0-9._-]{1,200}$", RegexOptions.Compiled);
+        static readonly Regex SidRx = new Regex(@"^[A-Za-z0-9._-]{1,128}\z", RegexOptions.Compiled);
+        static readonly Regex DirRx = new Regex(@"^[A-Za-z0-9._-]{1,200}\z", RegexOptions.Compiled);
 
         public static bool ValidSid(string s)
         {
