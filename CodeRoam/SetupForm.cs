@@ -23,7 +23,7 @@ namespace CodeRoam
 
         public SetupForm(AppPaths paths, Logger log) : this(paths, log, null) { }
 
-        // [Q18] It also takes the install plan, so this one window installs,
+        // It also takes the install plan, so this one window installs,
         // connects, syncs, and hands the running job over to the installed copy.
         public SetupForm(AppPaths paths, Logger log, InstallPlan plan)
         {
@@ -160,7 +160,7 @@ namespace CodeRoam
         // ---------------------------------------------------------------- pages
 
         // Clarify it's not affiliated with Anthropic at the first point a reader can
-        // see the name, not in the footer where nobody decides anything. [Q3]
+        // see the name, not in the footer where nobody decides anything.
         void BuildWelcome()
         {
             var p = NewPage("Your chats, on every PC", "CodeRoam keeps your Claude Code conversations in step across your computers, so you can pick one up wherever you sit down.");
@@ -329,7 +329,7 @@ namespace CodeRoam
             if (busy && page != 5) return;
             try
             {
-                if (page == 0) { await InstallNow(); GoTo(1); } // [Q18]
+                if (page == 0) { await InstallNow(); GoTo(1); }
                 else if (page == 1) GoTo(2);
                 else if (page == 2) GoTo(3);
                 else if (page == 3) await ChooseRepo();
@@ -344,7 +344,7 @@ namespace CodeRoam
             }
         }
 
-        // [Q18] Installs when the welcome page is left, before connecting.
+        // Installs when the welcome page is left, before connecting.
         bool installed;
         Label installStatus;
         SlimProgress installBar;
@@ -667,7 +667,7 @@ namespace CodeRoam
                 synced = false; UpdateButtons(); }
         }
 
-        // [Q18] Registers start at sign-in (against the installed exe when there is
+        // Registers start at sign-in (against the installed exe when there is
         // one) and starts the installed copy in the background. Runs only once,
         // from Finish or when the window closes on the sync page.
         void HandOff()
