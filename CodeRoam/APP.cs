@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace CodeRoam
 {
@@ -48,17 +44,17 @@ namespace CodeRoam
         string Callback { get { return "http://127.0.0.1:" + port + "/callback"; } }
         string Url(string path) { return "http://127.0.0.1:" + port + path; }
 
-        public Task<ConnectResult> ConnectAsync(System.Threading.CancellationToken ct)
+        public Task<ConnectResult> ConnectAsync(CancellationToken ct)
         {
             return Begin(null, ct);
         }
 
-        public Task<ConnectResult> ReauthorizeAsync(AppCreds existing, System.Threading.CancellationToken ct)
+        public Task<ConnectResult> ReauthorizeAsync(AppCreds existing, CancellationToken ct)
         {
             return Begin(existing, ct);
         }
 
-        Task<ConnectResult> Begin(AppCreds existing, System.Threading.CancellationToken ct)
+        Task<ConnectResult> Begin(AppCreds existing, CancellationToken ct)
         {
             creds = existing;
             done = new TaskCompletionSource<ConnectResult>();
@@ -402,8 +398,8 @@ namespace CodeRoam
     // recorded on one computer can open on another.
     public static class PathMap
     {
-        static readonly System.Text.RegularExpressions.Regex UserRx =
-            new System.Text.RegularExpressions.Regex(@"^([A-Za-z]:\\Users\\)([^\\]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+        static readonly Regex UserRx =
+            new Regex(@"^([A-Za-z]:\\Users\\)([^\\]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         static string Trim(string s) { return (s ?? "").TrimEnd('\\', '/'); }
 
@@ -430,7 +426,7 @@ namespace CodeRoam
             foreach (string cwd in cwds)
             {
                 if (string.IsNullOrEmpty(cwd)) continue;
-                System.Text.RegularExpressions.Match m = UserRx.Match(cwd);
+                Match m = UserRx.Match(cwd);
                 if (!m.Success) continue;
                 string user = m.Groups[2].Value;
                 if (string.Equals(user, mine, StringComparison.OrdinalIgnoreCase)) continue;

@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Text;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -112,8 +113,8 @@ namespace CodeRoam
             dot.Paint += delegate(object s, PaintEventArgs e)
             {
                 var c = e.Graphics;
-                c.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                c.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                c.SmoothingMode = SmoothingMode.AntiAlias;
+                c.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                 float u, k; Theme.Design(c, dot.Width, dot.Height, out u, out k);
                 var rect = new RectangleF(0.5f, 0.5f, 25f, 25f);
                 using (var b = Theme.Brand(rect, 0))
@@ -142,8 +143,8 @@ namespace CodeRoam
             ic.Paint += delegate(object s, PaintEventArgs e)
             {
                 var c = e.Graphics;
-                c.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                c.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                c.SmoothingMode = SmoothingMode.AntiAlias;
+                c.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                 float u, k; Theme.Design(c, ic.Width, ic.Height, out u, out k);
                 var rect = new RectangleF(0, 0, 45, 45);
                 using (var b = Theme.Brand(rect, 0)) c.FillEllipse(b, rect);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -110,7 +111,7 @@ namespace CodeRoam
                     n++;
                     try { Process(sid, local); }
                     catch (RemoteChangedException) { throw; }
-                    catch (System.Security.Cryptography.CryptographicException) { throw; } // wrong key: abort loudly
+                    catch (CryptographicException) { throw; } // wrong key: abort loudly
                     catch (Exception ex)
                     {
                         res.Failed++;
@@ -365,7 +366,7 @@ namespace CodeRoam
         void VerifyFile(string path, IndexEntry e)
         {
             if (new FileInfo(path).Length != e.len || !string.Equals(Vault.Sha256File(path), e.sha, StringComparison.OrdinalIgnoreCase))
-                throw new System.Security.Cryptography.CryptographicException("Downloaded chat failed its integrity check; not applied.");
+                throw new CryptographicException("Downloaded chat failed its integrity check; not applied.");
         }
 
         // ------------------------------------------------------------- divergence

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace CodeRoam
 {
