@@ -211,7 +211,7 @@ namespace CodeRoam
             // One card: what GitHub will ask, the button, and its progress.
             var card = NewCard(p, 172, 290);
             Theme.Label(card, "Your browser will open and GitHub will ask you to:", 24, 20, 500, 24, Theme.Semibold(10f), Theme.Ink);
-            NumStep(card, 1, "Create a private app on your own account (one click).", CX, CW);
+            NumStep(card, 1, "Create a private app on your own account (one click).", 56, CW);
             NumStep(card, 2, "Choose your vault repository, then Install && Authorize.", 94, CW);
             Theme.Label(card, "The app is yours and only used by this PC. You can delete it any time at github.com/settings/apps.",
                 24, 138, 500, 42, Theme.Regular(9.5f), Theme.Muted);
@@ -248,21 +248,21 @@ namespace CodeRoam
             passLead = Theme.Label(p, "", CX, 94, CW, 80, Theme.Regular(10.5f), Theme.Body);
 
             // One card holds the inputs and the meter.
-            var cardW = NewCard(p, 188, 250);
-            Theme.Label(cardW, "Passphrase", 24, 18, 200, 22, Theme.Semibold(10f), Theme.Ink);
+            var card = NewCard(p, 188, 250);
+            Theme.Label(card, "Passphrase", 24, 18, 200, 22, Theme.Semibold(10f), Theme.Ink);
             pass1 = new RoundedTextBox { Left = 24, Top = 44, Width = 500, Password = true, Placeholder = "At least 14 characters" };
-            cardW.Controls.Add(pass1);
-            pass2Label = Theme.Label(cardW, "Type it again", 24, 104, 200, 22, Theme.Semibold(10f), Theme.Ink);
+            card.Controls.Add(pass1);
+            pass2Label = Theme.Label(card, "Type it again", 24, 104, 200, 22, Theme.Semibold(10f), Theme.Ink);
             pass2 = new RoundedTextBox { Left = 24, Top = 130, Width = 500, Password = true };
-            cardW.Controls.Add(pass2);
+            card.Controls.Add(pass2);
 
             passMeter = new SlimProgress { Left = 24, Top = 194, Width = 220 };
-            cardW.Controls.Add(passMeter);
-            passMeterLabel = Theme.Label(cardW, "", 256, 189, 150, 22, Theme.Semibold(9.5f), Theme.Muted);
+            card.Controls.Add(passMeter);
+            passMeterLabel = Theme.Label(card, "", 256, 189, 150, 22, Theme.Semibold(9.5f), Theme.Muted);
 
             showPass = new Toggle { Text = "Show", Left = 418, Top = 188, Width = 110 };
             showPass.CheckedChanged += delegate { pass1.Password = pass2.Password = !showPass.Checked; };
-            cardW.Controls.Add(showPass);
+            card.Controls.Add(showPass);
 
             pass1.TextChanged += delegate { UpdateMeter(); };
         }
