@@ -5,19 +5,16 @@ namespace CodeRoam
 {
     internal enum ButtonKind { Primary, Secondary, Ghost, Danger }
     internal enum DialogKind { Info, Warn, Error, Question }
-}
 
-namespace CodeRoam
-{
     public enum SyncState { NotConfigured, Idle, Syncing, Error, Paused }
 
-    // 원격 저장소 끝점 추상화.
+    // The remote store's endpoint, abstracted.
     public interface IRemoteStore
     {
         string GetHeadSha();
         RemoteHead GetHead();
-        void ReadBlobToFile(string blobSha, string destPath); // blob 하나를 destPath에 저장.
-        // baseHead: 커밋의 기대부모(=읽은 서버 헤드). 반환: 새 커밋 sha.
+        void ReadBlobToFile(string blobSha, string destPath); // Saves one blob to destPath.
+        // baseHead: the commit's expected parent (= the server head that was read). Returns the new commit's sha.
         string Commit(RemoteHead baseHead, IDictionary<string, string> files,
                       IList<string> deletes, string message);
     }
